@@ -1,0 +1,3 @@
+namespace ValnoTia;
+
+readonly record struct MouseMotion(long StartedAt, long LastAt) { internal const int QuietGapMilliseconds = 350; }
