@@ -185,7 +185,7 @@ internal static class IdleVerification
             check(host.Session == session,
                 "A controls open-and-close cycle between idle timer ticks still waits for fresh mouse movement");
 
-            host.Settings.Theme = DisplayTheme.JalbevikMatrix;
+            host.Settings.Theme = DisplayTheme.JalbevikRain;
             host.Settings.Speed = 1;
             host.Settings.Density = 1;
             host.Settings.Hue = 0;
