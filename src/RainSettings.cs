@@ -85,3 +85,12 @@ internal sealed class RainSettings
         if (persistent) PreferencesChanged?.Invoke();
     }
 }
+
+/// <summary>The preferences file's contents; saturation is never part of it.</summary>
+internal sealed record SavedPreferences(
+    int Version,
+    [property: JsonConverter(typeof(JsonStringEnumConverter<DisplayTheme>))] DisplayTheme Theme,
+    double Speed,
+    double Density,
+    double Color,
+    double IdleMinutes = 10);
