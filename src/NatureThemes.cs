@@ -5,6 +5,7 @@ namespace ValnoTia;
 
 sealed class NatureThemes
 {
+    readonly AuroraEffect aurora = new();
     readonly LightningEffect lightning = new();
     readonly RaindropEffect raindrops = new();
     readonly FireEffect fire = new();
@@ -13,6 +14,7 @@ sealed class NatureThemes
     {
         switch (theme)
         {
+            case DisplayTheme.Aurora: aurora.Activate(); break;
             case DisplayTheme.Lightning: lightning.Activate(); break;
             case DisplayTheme.Raindrops: raindrops.Activate(); break;
             case DisplayTheme.Fire: fire.Activate(); break;
@@ -23,6 +25,7 @@ sealed class NatureThemes
     {
         switch (theme)
         {
+            case DisplayTheme.Aurora: aurora.Advance(seconds); break;
             case DisplayTheme.Lightning: lightning.Advance(seconds); break;
             case DisplayTheme.Raindrops: raindrops.Advance(seconds); break;
             case DisplayTheme.Fire: fire.Advance(seconds); break;
@@ -33,6 +36,7 @@ sealed class NatureThemes
     {
         switch (theme)
         {
+            case DisplayTheme.Aurora: aurora.Draw(context, size, hue, saturation, density); break;
             case DisplayTheme.Lightning: lightning.Draw(context, size, hue, saturation, density); break;
             case DisplayTheme.Raindrops: raindrops.Draw(context, size, hue, saturation, density); break;
             case DisplayTheme.Fire: fire.Draw(context, size, hue, saturation, density); break;
