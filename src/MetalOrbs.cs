@@ -86,7 +86,7 @@ sealed class MetalOrbs
 
     public void Draw(DrawingContext context, Size newSize, double hue, double saturation, double density)
     {
-        if (this.size != newSize)
+        if (this.size != newSize && newSize.Width > 0 && newSize.Height > 0)
         {
             double ratio = Math.Min(newSize.Width, newSize.Height) / Math.Min(this.size.Width, this.size.Height);
             foreach (Orb o in orbs)

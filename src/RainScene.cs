@@ -8,6 +8,7 @@ internal sealed class RainStream
     internal double Head { get; set; }
     internal double Speed { get; set; }
     internal double Brightness { get; init; }
+    internal bool Distant { get; init; }
     internal required int[] Glyphs { get; init; }
 }
 
@@ -82,6 +83,7 @@ internal sealed class RainScene
         RainStream stream = new()
         {
             Column = column,
+            Distant = distant,
             Head = random.NextDouble() * (height * 1.8) - height * .55,
             Speed = (55 + random.NextDouble() * 130) * (distant ? .65 : 1),
             Brightness = distant ? .22 : .4 + random.NextDouble() * .6,
@@ -118,7 +120,7 @@ internal sealed class RainScene
             if (stream.Head - stream.Glyphs.Length * CellHeight > height)
             {
                 stream.Head = -random.NextDouble() * height * .65;
-                stream.Speed = 55 + random.NextDouble() * 130;
+                stream.Speed = (55 + random.NextDouble() * 130) * (stream.Distant ? .65 : 1);
                 Randomize(stream);
                 Loops++;
             }

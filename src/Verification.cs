@@ -166,6 +166,13 @@ static class Verification
             var beforeRepeat = orbs.Centers.ToArray();
             for (int i = 0; i < 900; i++) orbs.Advance(1d / 30, 2);
             Check(!beforeRepeat.SequenceEqual(orbs.Centers) && orbs.Centers.All(p => double.IsFinite(p.X) && double.IsFinite(p.Y) && p.X is >= 0 and <= 1120 && p.Y is >= 0 and <= 700), "Metallic balls keep moving and bouncing within the display");
+            var beforeEmptyDraw = orbs.Centers.ToArray();
+            using (var orbContext = new DrawingVisual().RenderOpen())
+            {
+                orbs.Draw(orbContext, new Size(0, 700), 0, 1, 2);
+                orbs.Draw(orbContext, new Size(1120, 700), 0, 1, 2);
+            }
+            Check(beforeEmptyDraw.SequenceEqual(orbs.Centers), "Metallic balls keep their places through a draw at zero width");
 
             var settings = new RainSettings();
             var window = new RainWindow(settings) { Width = 1120, Height = 700, Left = 40, Top = 40 };
