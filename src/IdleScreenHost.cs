@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -22,7 +21,7 @@ internal sealed class IdleScreenHost : IDisposable
     private readonly IUserActivity activity;
     private readonly Func<DateTime> localNow;
     private readonly Func<long> uptime;
-    private readonly Func<System.Collections.Generic.IReadOnlyList<DisplayMonitor>>? displays;
+    private readonly Func<IReadOnlyList<DisplayMonitor>>? displays;
     private readonly DispatcherTimer timer;
     private readonly PreferencesStore? preferences;
     private readonly bool desktopIntegration;
@@ -41,7 +40,7 @@ internal sealed class IdleScreenHost : IDisposable
     internal IdleScreenHost(
         Application app, IUserActivity? activity = null, Func<DateTime>? localNow = null,
         Func<long>? uptime = null,
-        Func<System.Collections.Generic.IReadOnlyList<DisplayMonitor>>? displays = null, bool desktopIntegration = true,
+        Func<IReadOnlyList<DisplayMonitor>>? displays = null, bool desktopIntegration = true,
         bool rememberPreferences = true, string? preferencesPath = null, bool enableUpdates = true)
     {
         this.application = app;
@@ -112,7 +111,7 @@ internal sealed class IdleScreenHost : IDisposable
             // The saturation preview and the on-screen controls use the pointer;
             // movement while they are open is not proof that the user has returned.
             bool guiOpen = Settings.IsSaturationPreviewing
-                || System.Linq.Enumerable.Any(session.Windows, window => window.Controls.IsOpen);
+                || session.Windows.Any(window => window.Controls.IsOpen);
             MouseMotion motion = activity.Motion;
             long mouseOwnership = Math.Max(mouseArmedAt, motion.StartedAt);
             if (businessHours

@@ -18,7 +18,7 @@ internal static class IdleVerification
     {
         var monday = new DateTime(2026, 10, 19);
         check(
-            Enumerable.All(Enumerable.Range(0, 5), day =>
+            Enumerable.Range(0, 5).All(day =>
             {
                 var day6 = monday.AddDays(day).AddHours(6);
                 if (ScreenSchedule.IsBusinessHours(day6.AddTicks(-1)))
@@ -26,8 +26,7 @@ internal static class IdleVerification
                     return false;
                 }
 
-                var before6 = monday.AddDays(day);
-                if (!ScreenSchedule.IsBusinessHours(before6.AddHours(6)))
+                if (!ScreenSchedule.IsBusinessHours(day6))
                 {
                     return false;
                 }
@@ -38,15 +37,12 @@ internal static class IdleVerification
                     return false;
                 }
 
-                var before18 = monday.AddDays(day);
-                return !ScreenSchedule.IsBusinessHours(before18.AddHours(18));
+                return !ScreenSchedule.IsBusinessHours(day18);
             }),
             "Every weekday changes dismissal rules at exactly 6 AM and 6 PM local time");
         check(
-            Enumerable.All(
-                new[] { monday.AddDays(5), monday.AddDays(6) },
-                day => Enumerable.All(
-                    Enumerable.Range(0, 24),
+            new[] { monday.AddDays(5), monday.AddDays(6) }.All(
+                day => Enumerable.Range(0, 24).All(
                     hour => !ScreenSchedule.IsBusinessHours(day.AddHours(hour)))),
             "All of Saturday and Sunday require saturation dismissal");
 
@@ -269,8 +265,8 @@ internal static class IdleVerification
             activity.MoveMouse(100);
             host.Tick();
             check(host.Session != null, "Mouse movement after 6 PM does not dismiss the animation");
-            var controls = ((RainWindow)host.Session!.Windows.Last()).Controls;
-            controls.PlacementTarget = (Grid)((RainWindow)host.Session.Windows.Last()).Content;
+            var controls = host.Session!.Windows.Last().Controls;
+            controls.PlacementTarget = (Grid)host.Session.Windows.Last().Content;
             controls.IsOpen = true;
             await Task.Delay(80);
             check(controls.IsOpen &&
