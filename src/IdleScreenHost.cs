@@ -118,7 +118,7 @@ internal sealed class IdleScreenHost : IDisposable
                 && !guiOpen
                 && activity.MouseTravel - activationMouseTravel >= 3
                 && motion.LastAt - mouseOwnership >= 1000
-                && uptime() - motion.LastAt <= 350)
+                && uptime() - motion.LastAt <= MouseMotion.QuietGapMilliseconds)
                 session.CloseSession();
         }
         else

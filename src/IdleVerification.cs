@@ -611,7 +611,7 @@ internal static class IdleVerification
         internal void MoveMouse(long travel)
         {
             var now = clock();
-            var startedAt = Motion.LastAt != 0 && now - Motion.LastAt <= 350
+            var startedAt = Motion.LastAt != 0 && now - Motion.LastAt <= MouseMotion.QuietGapMilliseconds
                 ? Motion.StartedAt
                 : now;
             Motion = new MouseMotion(startedAt, now);

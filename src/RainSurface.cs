@@ -10,9 +10,9 @@ namespace ValnoTia;
 internal sealed class RainSurface : FrameworkElement
 {
     private const int Shades = 32;
-    private const string Alphabet = "METCOmetco";
-    private const double ColumnWidth = 21;
-    private const double RowHeight = 25;
+    private const string Alphabet = RainScene.Alphabet;
+    private const double ColumnWidth = RainScene.CellWidth;
+    private const double RowHeight = RainScene.CellHeight;
     private readonly DispatcherTimer timer;
     private readonly DispatcherTimer colorTimer;
     private readonly Stopwatch clock = new();

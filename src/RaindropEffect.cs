@@ -95,10 +95,10 @@ internal sealed class RaindropEffect
             context.DrawGeometry(ThemePalette.Brush(hue, saturation * .3, .02, .5), shadow, lens);
             context.DrawGeometry(refractedBackground, null, lens);
             context.DrawGeometry(surface, null, lens);
-            context.DrawGeometry(null, edge, VisualEffects.Arc(.82, .28, 2.261946710584651, .92));
+            context.DrawGeometry(null, edge, VisualEffects.Arc(.82, .28, Math.PI * .72, .92));
             context.DrawEllipse(highlight, null, new Point(-.37, -.46), .12, .055);
             context.DrawGeometry(null, new Pen(ThemePalette.Brush(hue, saturation * .1, 1, .36), .025),
-                VisualEffects.Arc(.78, 3.6128315516282616, 1.0995574287564276, 1));
+                VisualEffects.Arc(.78, Math.PI * 1.15, Math.PI * .35, 1));
             context.Pop();
             context.Pop();
         }
