@@ -371,10 +371,10 @@ internal static class IdleVerification
                 "Weekend animation ignores physical mouse movement");
             host.OpenSettings();
             await Task.Delay(100);
-            var settings2 = host.SettingsWindow;
-            for (var stationaryTick = 0; stationaryTick <= 1_250; stationaryTick += 250)
+            var activeSettings = host.SettingsWindow;
+            for (var milliseconds = 0; milliseconds <= 1_250; milliseconds += 250)
             {
-                if (stationaryTick > 0)
+                if (milliseconds > 0)
                 {
                     tick += 250;
                 }
@@ -383,16 +383,16 @@ internal static class IdleVerification
                 host.Tick();
             }
 
-            settings2.Controls.SpeedSlider.Value = 150;
-            check(settings2.IsVisible &&
-                  settings2.Topmost &&
+            activeSettings.Controls.SpeedSlider.Value = 150;
+            check(activeSettings.IsVisible &&
+                  activeSettings.Topmost &&
                   host.Session != null &&
                   host.Session.Windows.All(window => window.Surface.Scene.Speed == 1.5),
                 "Tray Settings also works above a running full-screen session and updates every display");
             host.ShowNow();
-            check(settings2.IsVisible && host.Settings.IsSaturationPreviewing,
+            check(activeSettings.IsVisible && host.Settings.IsSaturationPreviewing,
                 "A repeated full-screen request keeps the Settings window available for live editing");
-            settings2.Close();
+            activeSettings.Close();
             await UntilAsync(() => host.SettingsWindow is null);
             check(host.Session != null,
                 "Closing active tray Settings normally keeps the animation running");
@@ -416,9 +416,9 @@ internal static class IdleVerification
                 "The weekend protection continues through Monday at 5:59:59 AM");
 
             localTime = monday.AddDays(7).AddHours(6);
-            var session2 = host.Session!;
-            var morningControls = session2.MainWindow.Controls;
-            morningControls.PlacementTarget = (Grid)session2.MainWindow.Content;
+            var morningSession = host.Session!;
+            var morningControls = morningSession.MainWindow.Controls;
+            morningControls.PlacementTarget = (Grid)morningSession.MainWindow.Content;
             morningControls.IsOpen = true;
             await UntilAsync(() => host.Settings.IsSaturationPreviewing);
             host.Tick();
@@ -459,19 +459,19 @@ internal static class IdleVerification
             localTime = monday.AddDays(7).AddHours(18).AddSeconds(-1);
             host.ShowNow();
             await Task.Delay(80);
-            var session6 = host.Session!;
+            var eveningSession = host.Session!;
             localTime = monday.AddDays(7).AddHours(18);
             activity.MoveMouse(100);
             host.Tick();
-            check(host.Session == session6,
+            check(host.Session == eveningSession,
                 "An already-visible animation becomes protected at the 6 PM boundary");
             host.SetSessionAvailable(false);
             tick += 60 * 60_000L;
             host.Tick();
             check(host.Session is null &&
-                  session6 != null &&
-                  session6.IsClosed &&
-                  !session6.KeyboardGuard.IsActive,
+                  eveningSession != null &&
+                  eveningSession.IsClosed &&
+                  !eveningSession.KeyboardGuard.IsActive,
                 "Windows session locking or disconnection releases animation windows and keyboard filtering");
 
             host.ShowNow();
@@ -504,9 +504,9 @@ internal static class IdleVerification
                 host.ShowNow();
                 await Task.Delay(50);
                 var cycleSession = host.Session!;
-                for (var stationaryTick = 0; stationaryTick <= 1_000; stationaryTick += 250)
+                for (var milliseconds = 0; milliseconds <= 1_000; milliseconds += 250)
                 {
-                    if (stationaryTick > 0)
+                    if (milliseconds > 0)
                     {
                         tick += 250;
                     }
@@ -527,10 +527,10 @@ internal static class IdleVerification
                 "Twelve repeated three-monitor sessions release rendering windows and keyboard filters while the idle monitor survives");
             host.ShowNow();
             await Task.Delay(80);
-            var session12 = host.Session!;
+            var lastSession = host.Session!;
             host.Dispose();
             check(!activity.IsActive && host.Session is null &&
-                  session12.IsClosed && !session12.KeyboardGuard.IsActive,
+                  lastSession.IsClosed && !lastSession.KeyboardGuard.IsActive,
                 "Exiting the resident app releases its input observer, animation windows and keyboard filter");
         }
         finally

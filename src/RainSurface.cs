@@ -149,7 +149,7 @@ internal sealed class RainSurface : FrameworkElement
         }
         var generated = new ImageSource?[Alphabet.Length, Shades];
         Color hueColor = ThemePalette.Color(hue, saturation);
-        const double Point = 20;
+        const double EmSize = 20;
         var typeface = new Typeface(new FontFamily("Consolas"), FontStyles.Normal,
             FontWeights.Bold, FontStretches.Normal);
         for (int glyph = 0; glyph < Alphabet.Length; glyph++)
@@ -164,7 +164,7 @@ internal sealed class RainSurface : FrameworkElement
             brush.Freeze();
             var text = new FormattedText(Alphabet[glyph].ToString(),
                 CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface,
-                Point, brush, dpi.PixelsPerDip);
+                EmSize, brush, dpi.PixelsPerDip);
             var drawing = new DrawingGroup();
             using (DrawingContext drawingContext = drawing.Open())
             {

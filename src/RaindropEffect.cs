@@ -63,11 +63,11 @@ internal sealed class RaindropEffect
             var large = drop.Detail > .52;
             var position = VisualEffects.Fraction(drop.Y + (large ? time * drop.Speed * .38 : time * .001));
             var lateral = drop.X + (large ? Math.Sin(time * .7 + index) * .002 : 0);
-            var lateralEdge = position * 1.15 - .075;
+            var vertical = position * 1.15 - .075;
             var baseSize = Math.Min(size.Width, size.Height) * (.003 + Math.Pow(drop.Detail, 2) * .02);
             var width = baseSize;
             var height = baseSize * (large ? 1.2 + drop.Detail * .45 : 1.05);
-            var center = new Point(lateral * size.Width, lateralEdge * size.Height);
+            var center = new Point(lateral * size.Width, vertical * size.Height);
 
             if (large)
             {
@@ -84,7 +84,7 @@ internal sealed class RaindropEffect
             var refractedBackground = new ImageBrush(background!)
             {
                 Viewbox = new Rect(Math.Clamp(lateral - viewboxWidth / 2, 0, 1 - viewboxWidth),
-                    Math.Clamp(lateralEdge - viewboxHeight / 2, 0, 1 - viewboxHeight), viewboxWidth, viewboxHeight),
+                    Math.Clamp(vertical - viewboxHeight / 2, 0, 1 - viewboxHeight), viewboxWidth, viewboxHeight),
                 ViewboxUnits = BrushMappingMode.RelativeToBoundingBox,
                 Stretch = Stretch.Fill,
                 RelativeTransform = new ScaleTransform(-1.35, -1.35, .5, .5)
