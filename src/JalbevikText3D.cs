@@ -13,7 +13,7 @@ sealed class JalbevikText3D
     {
         Typeface typeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Black, FontStretches.Normal);
         FormattedText Measure(string value) => new(value, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 96, Brushes.White, 1);
-        double totalWidth = "JALBEVIK".Sum(letter => (double)Measure(letter.ToString()).WidthIncludingTrailingWhitespace), cursor = 0;
+        double totalWidth = "JALBEVIK".Sum(letter => Measure(letter.ToString()).WidthIncludingTrailingWhitespace), cursor = 0;
         Point[][] PathFor(char letter)
         {
             FormattedText text = Measure(letter.ToString());
@@ -62,7 +62,7 @@ sealed class JalbevikText3D
             return (new Point(origin.X + q.X * scale, origin.Y + q.Y * scale), depth);
         }
         List<Face> faces = [];
-        double hue2 = hue + 8;
+        double sideHue = hue + 8;
         double capDepth = Rotate(0, 0, 1).Z > 0 ? -0.04 : 0.04;
         (Point Point, double Depth) CapPoint(Point p) => Screen(p, capDepth);
         foreach (Point[][] contours in glyphs)
@@ -116,7 +116,7 @@ sealed class JalbevikText3D
             {
                 Brush fill = face.Cap
                     ? metal
-                    : ThemePalette.Brush(hue2, saturation * 0.75, face.Light);
+                    : ThemePalette.Brush(sideHue, saturation * 0.75, face.Light);
                 dc.DrawGeometry(fill, new Pen(fill, 0.45), face.Geometry);
                 if (face.Cap) dc.DrawGeometry(null, new Pen(ThemePalette.Brush(hue, saturation * 0.15, 1, 0.65), 0.65), face.Geometry);
             }

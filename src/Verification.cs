@@ -389,14 +389,13 @@ static class Verification
         catch (Exception ex) { failure = ex; exitCode = 1; }
         if (exitCode == 1)
         {
-            var exception = failure!;
             await File.WriteAllTextAsync(
                 Path.Combine(outputDirectory, "verification.json"),
                 JsonSerializer.Serialize(new
                 {
                     Success = false,
                     Checks = checks,
-                    Error = exception.ToString(),
+                    Error = failure!.ToString(),
                     Performance = performance
                 }, new JsonSerializerOptions { WriteIndented = true }));
             Application.Current.Shutdown(exitCode);
