@@ -85,13 +85,16 @@ internal sealed class RainScene
             Column = column,
             Distant = distant,
             Head = random.NextDouble() * (height * 1.8) - height * .55,
-            Speed = (55 + random.NextDouble() * 130) * (distant ? .65 : 1),
+            Speed = StreamSpeed(distant),
             Brightness = distant ? .22 : .4 + random.NextDouble() * .6,
             Glyphs = new int[random.Next(10, 39)],
         };
         Randomize(stream);
         availableStreams.Add(stream);
     }
+
+    /// <summary>A stream's fall speed in pixels per second; distant streams fall slower.</summary>
+    private double StreamSpeed(bool distant) => (55 + random.NextDouble() * 130) * (distant ? .65 : 1);
 
     private void Randomize(RainStream stream)
     {
@@ -120,7 +123,7 @@ internal sealed class RainScene
             if (stream.Head - stream.Glyphs.Length * CellHeight > height)
             {
                 stream.Head = -random.NextDouble() * height * .65;
-                stream.Speed = (55 + random.NextDouble() * 130) * (stream.Distant ? .65 : 1);
+                stream.Speed = StreamSpeed(stream.Distant);
                 Randomize(stream);
                 Loops++;
             }
